@@ -36,16 +36,19 @@ namespace LanvaRix.CAD
         public static string JsonFile = "drawings.json";
 
 
-        public static string EmartServerUrl = "https://emart.example";
-        public static string SaaSServerUrl = "https://saas.example";
-        public static string LanvaRixApiUrl = "https://lanvarix.example/api";
+        /// <summary>
+        /// Each server address may be set by an environment variable, so that runs and tests reach this machine.
+        /// </summary>
+        public static string EmartServerUrl = Environment.GetEnvironmentVariable("LANVARIX_EMART_URL") ?? "https://emart.example";
+        public static string SaaSServerUrl = Environment.GetEnvironmentVariable("LANVARIX_SAAS_URL") ?? "https://saas.example";
+        public static string LanvaRixApiUrl = Environment.GetEnvironmentVariable("LANVARIX_API_URL") ?? "https://lanvarix.example/api";
 
         /// <summary>
         /// Sent as appID by GetUIDBySaaSID.
         /// </summary>
         public static readonly string AppId = "YOUR_APP_ID";
         public static readonly string Secret = "YOUR_APP_SECRET";
-        public static readonly string WSUrl = "ws://pulsar-ws.example/ws/v2/consumer/non-persistent/prod/lanvarix";
+        public static readonly string WSUrl = Environment.GetEnvironmentVariable("LANVARIX_WS_URL") ?? "ws://pulsar-ws.example/ws/v2/consumer/non-persistent/prod/lanvarix";
     }
 
 }

@@ -32,6 +32,7 @@ namespace LanvaRix.CAD
         public void Initialize()
         {
             AddContextMenu();
+            new CadMenu().Add("云排样", new System.Collections.Generic.List<MenuItemInfo> { new MenuItemInfo("打开云排样", "ShowLanvaRixWindow ") });
             UserManager.Default.Read();
         }
 

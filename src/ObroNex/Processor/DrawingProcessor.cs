@@ -3,7 +3,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using LanvaRix.CAD;
-using LanvaRix.CAD.Api;
 using LanvaRix.CAD.Model;
 using LanvaRix.CAD.Utils;
 using ObroNex.ui.windows;

@@ -179,8 +179,10 @@ namespace LanvaRix.CAD.Model
         {
             // A trailing backslash is added so that a sibling such as "Cache2" does not pass as
             // being inside "Cache".
-            string root = Path.GetFullPath(string.IsNullOrEmpty(baseDir) ? "." : baseDir).TrimEnd('\\') + "\\";
-            string full = Path.GetFullPath(path);
+            // Both sides are compared with backslashes, as the paths here are built with them and Path.Combine
+            // adds the platform's own separator.
+            string root = Path.GetFullPath(string.IsNullOrEmpty(baseDir) ? "." : baseDir).Replace('/', '\\').TrimEnd('\\') + "\\";
+            string full = Path.GetFullPath(path).Replace('/', '\\');
             if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
             {
                 throw new UnauthorizedAccessException(string.Format("Path is outside of {0}", root));

@@ -25,7 +25,7 @@ namespace LanvaRix.CAD.Model
         private ObservableCollection<NestViewModel> observableViewModels = new ObservableCollection<NestViewModel>();
 
         private List<Job> _jobs;
-        public NestViewModelTree(List<Job> jobs)
+        public NestViewModelTree(List<Job> jobs = null)
         {
             this.jobs = jobs;
             vms = JobViewModel.ConvertFromJobs(jobs);
@@ -41,7 +41,7 @@ namespace LanvaRix.CAD.Model
         /// Walks up through parents, prepending only job names, so a drawing contributes nothing; a
         /// job "B" under root job "A" yields "\A\B".
         /// </summary>
-        public string FullPathOfNode(NestViewModel nvm, string path)
+        public string FullPathOfNode(NestViewModel nvm, string path = "")
         {
             if (nvm.Data is Job)
             {

@@ -5,6 +5,7 @@ using System.Text;
 using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
@@ -21,6 +22,7 @@ using MenuItem = System.Windows.Controls.MenuItem;
 using LanvaRix.CAD.Windows;
 using Autodesk.AutoCAD.Windows;
 using Autodesk.AutoCAD.ApplicationServices.Core;
+using Drawing = LanvaRix.CAD.Model.Drawing;
 
 namespace LanvaRix.CAD.Windows
 {
@@ -42,7 +44,7 @@ namespace LanvaRix.CAD.Windows
         private DoubleAnimation refreshAnimation;
         private DoubleAnimation reloadAnimation;
         private string filterTimeStr = "lastMonth";
-        private int filterStatus = 0;
+        private int filterStatus = 2;
         private string searchKey = "";
         private BackgroundWorker LoadDataBgWorker = new BackgroundWorker();
 
@@ -396,20 +398,20 @@ namespace LanvaRix.CAD.Windows
         }
 
         /// <summary>
-        /// Status codes sent to the server: 0 = all, 1 = finished, -1 = unfinished.
+        /// Status codes sent to the server: 2 = all, 1 = finished, 0 = unfinished.
         /// </summary>
         private int GetFilterStatusByIndex(int index)
         {
             switch (index)
             {
                 case 0:
-                    return 0;
+                    return 2;
                 case 1:
                     return 1;
                 case 2:
-                    return -1;
-                default:
                     return 0;
+                default:
+                    return 2;
             }
         }
 

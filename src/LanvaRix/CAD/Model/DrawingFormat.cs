@@ -1,0 +1,8 @@
+namespace LanvaRix.CAD.Model
+{
+    public enum DrawingFormat
+    {
+        Dwg,
+        Dxf
+    }
+}
