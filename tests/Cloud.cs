@@ -34,7 +34,9 @@ namespace LanvaRix.Tests
             Environment.SetEnvironmentVariable("LANVARIX_SAAS_URL", Url);
             Environment.SetEnvironmentVariable("LANVARIX_API_URL", Url + "/api");
             Environment.SetEnvironmentVariable("LANVARIX_WS_URL", Url.Replace("http", "ws") + "/ws");
-            var home = Path.Combine(Path.GetTempPath(), "lanvarix-tests-" + Guid.NewGuid().ToString("N"));
+            // The plug-in joins its folders with backslashes, which are plain name characters here: they all
+            // land beside the config folder, in a folder of the tests' own.
+            var home = Path.Combine(Path.GetTempPath(), "lanvarix-tests-" + Guid.NewGuid().ToString("N"), "config");
             Directory.CreateDirectory(home);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
         }

@@ -34,8 +34,21 @@ namespace Autodesk.AutoCAD.Runtime
             get
             {
                 return AppDomain.CurrentDomain.GetAssemblies().SelectMany(LoadableTypes)
-                    .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static))
-                    .Where(m => m.GetCustomAttributes(typeof(CommandMethodAttribute), false).Length > 0);
+                    .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly))
+                    .Where(IsCommand);
+            }
+        }
+
+        /// <summary>A method whose signature cannot load here (a WPF type, under Mono) is no command.</summary>
+        private static bool IsCommand(MethodInfo method)
+        {
+            try
+            {
+                return method.GetCustomAttributes(typeof(CommandMethodAttribute), false).Length > 0;
+            }
+            catch (System.IO.FileNotFoundException)
+            {
+                return false;
             }
         }
 
@@ -52,16 +65,30 @@ namespace Autodesk.AutoCAD.Runtime
             return true;
         }
 
-        /// <summary>Types that cannot load here (those built on WPF, under Mono) are passed over.</summary>
-        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        /// <summary>Types that cannot load here (those built on WPF, or holding a WPF field, under Mono) are passed over.</summary>
+        public static IEnumerable<Type> LoadableTypes(Assembly assembly)
         {
+            Type[] types;
             try
             {
-                return assembly.GetTypes();
+                types = assembly.GetTypes();
             }
             catch (ReflectionTypeLoadException e)
             {
-                return e.Types.Where(t => t != null);
+                types = e.Types;
+            }
+            return types.Where(Loads);
+        }
+
+        private static bool Loads(Type type)
+        {
+            try
+            {
+                return type != null && typeof(object).IsAssignableFrom(type);
+            }
+            catch (TypeLoadException)
+            {
+                return false;
             }
         }
     }

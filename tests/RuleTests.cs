@@ -1,0 +1,113 @@
+using CloudServer;
+using LanvaRix.CAD;
+using LanvaRix.CAD.Model;
+using Newtonsoft.Json.Linq;
+using ObroNex.Handler;
+using System;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Xunit;
+using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace LanvaRix.Tests
+{
+    /// <summary>The checks and error paths that the jobs rest on.</summary>
+    public class RuleTests
+    {
+        private static NestMessage Refused(NestData data, NestData.Operation operation)
+        {
+            NestMessage message;
+            Assert.False(new NestDataOperationExector(data, operation).Execute(out message));
+            return message;
+        }
+
+        [Fact]
+        public void UploadIsRefusedForAnUnknownOrUnsavedDocumentTheLastCheckWinning()
+        {
+            Cloud.SignIn();
+            AcadApp.DocumentManager.Add("");
+            Assert.Null(Drawing.CurrentDrawing);
+            Assert.StartsWith("当前图纸无法上传", DrawingTests.Text(Refused(Drawing.CurrentDrawing, NestData.Operation.Upload)));
+
+            AcadApp.SetSystemVariable("DBMOD", (short)1);
+            Assert.Equal("请先保存图纸再上传！", DrawingTests.Text(Refused(null, NestData.Operation.Upload)));
+        }
+
+        [Fact]
+        public void DrawingChangesAreRefusedWhileOpenOrHandled()
+        {
+            var org = Cloud.SignIn();
+            var order = JobTests.NewJob(-1, "订单", 1);
+            var open = new Drawing(0, order.ID, "打开的", 3) { ParentFullPath = @"\订单", TempGuid = Guid.NewGuid().ToString("N") };
+            NestMessage message;
+            Assert.True(new NestDataOperationExector(open, NestData.Operation.New).Execute(out message));
+            Assert.Equal("图纸已加载，请关闭后再删除！", DrawingTests.Text(Refused(open, NestData.Operation.Delete)));
+            Assert.Equal("图纸已加载，请关闭后再修改名称！", DrawingTests.Text(Refused(open, NestData.Operation.BeforeRename)));
+
+            var handled = DrawingTests.Upload(order, "已处理", "A");
+            org.Drawing(handled.Guid).HandleStatus = 2;
+            message = Refused(handled, NestData.Operation.Rename);
+            Assert.Equal("提示", message.Title);
+            Assert.Equal("已处理完成，不支持当前操作！", DrawingTests.Text(message));
+            org.Drawing(handled.Guid).HandleStatus = 3;
+            Assert.Equal("已删除，不支持当前操作！", DrawingTests.Text(Refused(handled, NestData.Operation.Delete)));
+            Assert.NotNull(org.Drawing(handled.Guid));
+        }
+
+        [Fact]
+        public void BlockUploadNeedsASelectedOrder()
+        {
+            Cloud.SignIn();
+            var folder = JobTests.NewJob(-1, "文件夹", 0);
+            Assert.Equal("请先选择一个订单！", DrawingTests.Text(Refused(null, NestData.Operation.BeforeBlockUpload)));
+            Assert.Equal("请先选择一个订单！", DrawingTests.Text(Refused(folder, NestData.Operation.BeforeBlockUpload)));
+
+            NestMessage message;
+            var order = JobTests.NewJob(folder.ID, "订单", 1);
+            Assert.True(new NestDataOperationExector(order, NestData.Operation.BeforeBlockUpload).Execute(out message));
+        }
+
+        [Fact]
+        public void ARequestSignedWithAnotherSecretIsRefused()
+        {
+            var time = DateTime.UtcNow.ToString("yyyyMMddHHmmss");
+            var client = new WebClient();
+            client.Headers.Add("X-FS-Appid", CloudServerApp.AppId);
+            client.Headers.Add("X-FS-Time", time);
+            var signed = string.Format("{0}\n{1}\n{2}", CloudServerApp.AppId, "ANOTHER_SECRET", time);
+            client.Headers.Add("X-FS-Token", Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(signed))).ToLowerInvariant());
+            client.Headers.Add("X-FS-Orgcode", "ORG");
+            client.Headers.Add("Content-Type", "application/json");
+
+            var answer = JObject.Parse(client.UploadString(Config.LanvaRixApiUrl + "/job/list", "{}"));
+
+            Assert.Equal(1, (int)answer["status"]);
+            Assert.Equal("签名错误！", (string)answer["msg"]);
+        }
+
+        [Fact]
+        public void AFailedOrRefusedRequestGivesItsMessage()
+        {
+            Cloud.SignIn();
+            var orphan = new Job(0, 424242, "孤儿", type: 1);
+            var message = Refused(orphan, NestData.Operation.New);
+            Assert.Equal("创建失败！", message.Title);
+            Assert.Equal("上级目录不存在！", DrawingTests.Text(message));
+
+            var url = Config.LanvaRixApiUrl;
+            Config.LanvaRixApiUrl = "http://127.0.0.1:1/api";
+            try
+            {
+                string error;
+                Assert.Empty(Job.GetJobs("", "", 2, out error));
+                Assert.False(string.IsNullOrEmpty(error));
+                Assert.Null(Drawing.GetDrawingsByJobID(1));
+            }
+            finally
+            {
+                Config.LanvaRixApiUrl = url;
+            }
+        }
+    }
+}
