@@ -30,6 +30,16 @@ namespace LanvaRix.Tests
             return drawing;
         }
 
+        /// <summary>Uploads a drawing to the order and loads it, as the panel's 加载图纸 does.</summary>
+        private static Drawing Load(Job order, string content)
+        {
+            var drawing = Upload(order, "零件A", content);
+            drawing.ParentFullPath = @"\" + order.Name;
+            NestMessage message;
+            Assert.True(new NestDataOperationExector(drawing, NestData.Operation.Load).Execute(out message));
+            return drawing;
+        }
+
         internal static string Text(NestMessage message)
         {
             return (string)typeof(NestMessage).GetField("_message", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(message);
@@ -96,11 +106,7 @@ namespace LanvaRix.Tests
         {
             var org = Cloud.SignIn();
             var order = JobTests.NewJob(-1, "订单", 1);
-            var drawing = Upload(order, "零件A", "LINE 0,0 10,10");
-            drawing.ParentFullPath = @"\订单";
-
-            NestMessage message;
-            Assert.True(new NestDataOperationExector(drawing, NestData.Operation.Load).Execute(out message));
+            var drawing = Load(order, "LINE 0,0 10,10");
             var doc = AcadApp.DocumentManager.MdiActiveDocument;
             Assert.Equal(drawing.LocalFilePath, doc.Name);
             Assert.False(doc.IsReadOnly);
@@ -110,6 +116,7 @@ namespace LanvaRix.Tests
             var handled = Upload(order, "零件B", "B");
             org.Drawing(handled.Guid).HandleStatus = 1;
             ((NestData)handled).Name = "零件B";
+            NestMessage message;
             Assert.False(new NestDataOperationExector(handled, NestData.Operation.Load).Execute(out message));
             Assert.Equal("图纸零件B.dwg处理中，是否以只读模式打开该文件？", Text(message));
             Assert.True(new NestDataOperationExector(handled, NestData.Operation.LoadReadOnly).Execute(out message));
@@ -140,11 +147,7 @@ namespace LanvaRix.Tests
         public void QsaveOfALoadedDrawingUpdatesItsRecord()
         {
             Cloud.SignIn();
-            var order = JobTests.NewJob(-1, "订单", 1);
-            var drawing = Upload(order, "零件A", "A");
-            drawing.ParentFullPath = @"\订单";
-            NestMessage message;
-            Assert.True(new NestDataOperationExector(drawing, NestData.Operation.Load).Execute(out message));
+            var drawing = Load(JobTests.NewJob(-1, "订单", 1), "A");
             var doc = AcadApp.DocumentManager.MdiActiveDocument;
             var dxf = Path.ChangeExtension(drawing.LocalFilePath, ".dxf");
 

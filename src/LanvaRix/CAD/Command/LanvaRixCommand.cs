@@ -8,19 +8,17 @@ namespace LanvaRix.CAD.Command
     public class LanvaRixCommand
     {
         /// <summary>
-        /// Shows the palette: the drawings panel for a signed-in user, else the login. The palette keeps what it
-        /// holds, as logging in and out replace it themselves.
+        /// Shows the palette, built anew as logging in and out build it: the drawings panel for a signed-in user,
+        /// else the login.
         /// </summary>
         [CommandMethod("ShowLanvaRixWindow")]
         public void ShowLanvaRixWindow()
         {
-            if (LanvaRixPaletteSet.Default.Count == 0)
-            {
-                if (UserManager.Default.CurrentUser.IsLogining)
-                    LanvaRixPaletteSet.Default.Add("图纸", new DrawingsPanel());
-                else
-                    LanvaRixPaletteSet.Default.Add("登录", new UserLogin());
-            }
+            LanvaRixPaletteSet.Default.Clear();
+            if (UserManager.Default.CurrentUser.IsLogining)
+                LanvaRixPaletteSet.Default.Add("图纸", new DrawingsPanel());
+            else
+                LanvaRixPaletteSet.Default.Add("登录", new UserLogin());
             LanvaRixPaletteSet.Default.Show();
         }
     }
