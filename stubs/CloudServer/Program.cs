@@ -142,7 +142,7 @@ namespace CloudServer
                 var form = await request.ReadFormAsync();
                 var files = form.Files.GetFiles("files");
                 var thumbs = form.Files.GetFiles("thumbnails");
-                return await Handle(request, store, push, form["data"], (org, data) =>
+                return Handle(request, store, push, form["data"], (org, data) =>
                 {
                     var guids = new List<string>();
                     var index = 0;
@@ -172,7 +172,7 @@ namespace CloudServer
             {
                 var form = await request.ReadFormAsync();
                 var fields = new JsonObject { ["guid"] = form["guid"].ToString(), ["hash"] = form["hash"].ToString() };
-                return await Handle(request, store, push, fields.ToJsonString(), (org, body) =>
+                return Handle(request, store, push, fields.ToJsonString(), (org, body) =>
                 {
                     var drawing = org.Drawing((string)body["guid"]);
                     if (drawing == null) return Refuse("图纸不存在！");
@@ -203,10 +203,10 @@ namespace CloudServer
         private static async Task<IResult> Handle(HttpRequest request, Store store, Push push, Func<Organisation, JsonNode, IResult> action)
         {
             string body = await new StreamReader(request.Body, Encoding.UTF8).ReadToEndAsync();
-            return await Handle(request, store, push, body, action);
+            return Handle(request, store, push, body, action);
         }
 
-        private static Task<IResult> Handle(HttpRequest request, Store store, Push push, string body, Func<Organisation, JsonNode, IResult> action)
+        private static IResult Handle(HttpRequest request, Store store, Push push, string body, Func<Organisation, JsonNode, IResult> action)
         {
             string code = request.Headers["X-FS-Orgcode"];
             var org = store.Org(code);
@@ -225,7 +225,7 @@ namespace CloudServer
             }
             if (push != null && result is IValueHttpResult value && value.Value is Answer answer && answer.status == 0)
                 push.Changed(code, request.Path);
-            return Task.FromResult(result);
+            return result;
         }
 
         private static void Keep(HttpRequest request, Organisation org, DrawingRecord drawing, IFormFile file, IFormFile thumbnail, string hash)
