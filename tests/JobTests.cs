@@ -19,27 +19,26 @@ namespace LanvaRix.Tests
         }
 
         [Fact]
-        public void JobListFiltersBySearchTimeAndStatus()
+        public void JobListAnswersTheMatchesWithTheirFoldersSoTheTreeHoldsThem()
         {
             var org = Cloud.SignIn();
             var folder = NewJob(-1, "华东项目", 0);
-            var done = NewJob(folder.ID, "订单-已完成", 1);
+            var sub = NewJob(folder.ID, "子文件夹", 0);
+            var done = NewJob(sub.ID, "订单-已完成", 1);
             var old = NewJob(folder.ID, "订单-上月", 1);
             org.Job(done.ID).Status = 1;
+            org.Job(folder.ID).CreateAt = DateTime.UtcNow.AddDays(-40);
+            org.Job(done.ID).CreateAt = DateTime.UtcNow.AddDays(-10);
             org.Job(old.ID).CreateAt = DateTime.UtcNow.AddDays(-20);
             string error;
 
-            Assert.Equal(3, Job.GetJobs("", "", 2, out error).Count);
-            Assert.Equal(new[] { done.ID, old.ID }, Job.GetJobs("订单", "", 2, out error).Select(j => j.ID));
-            Assert.Equal(new[] { folder.ID, done.ID }, Job.GetJobs("", "lastWeek", 2, out error).Select(j => j.ID));
-            Assert.Equal(3, Job.GetJobs("", "lastMonth", 2, out error).Count);
-            Assert.Equal(new[] { done.ID }, Job.GetJobs("", "", 1, out error).Select(j => j.ID));
-            Assert.Equal(new[] { folder.ID, old.ID }, Job.GetJobs("", "", 0, out error).Select(j => j.ID));
-
-            var roots = new NestViewModelTree(Job.GetJobs("", "", 2, out error)).Collected();
-            var root = Assert.Single(roots);
-            Assert.Equal("华东项目", root.Name);
-            Assert.Equal(new[] { "订单-已完成", "订单-上月" }, root.ViewModels.Select(v => v.Name));
+            var tree = new NestViewModelTree(Job.GetJobs("已完成", "", 2, out error));
+            Assert.Equal("华东项目", Assert.Single(tree.Collected()).Name);
+            Assert.Equal(@"\华东项目\子文件夹\订单-已完成", tree.FullPathOfNode(done.ID));
+            Assert.Equal(new[] { folder.ID, sub.ID }, Job.GetJobs("", "lastWeek", 2, out error).Select(j => j.ID));
+            Assert.Equal(new[] { folder.ID, sub.ID, done.ID, old.ID }, Job.GetJobs("", "lastMonth", 2, out error).Select(j => j.ID));
+            Assert.Equal(new[] { folder.ID, sub.ID, done.ID }, Job.GetJobs("", "", 1, out error).Select(j => j.ID));
+            Assert.Equal(new[] { folder.ID, sub.ID, old.ID }, Job.GetJobs("", "", 0, out error).Select(j => j.ID));
             Assert.Equal("", error);
         }
 

@@ -50,9 +50,12 @@ namespace LanvaRix.Tests
             message = Refused(handled, NestData.Operation.Rename);
             Assert.Equal("提示", message.Title);
             Assert.Equal("已处理完成，不支持当前操作！", DrawingTests.Text(message));
-            org.Drawing(handled.Guid).HandleStatus = 3;
-            Assert.Equal("已删除，不支持当前操作！", DrawingTests.Text(Refused(handled, NestData.Operation.Delete)));
-            Assert.NotNull(org.Drawing(handled.Guid));
+            org.Drawing(handled.Guid).HandleStatus = 0;
+            string text;
+            Assert.True(new Drawing(0, order.ID, "已处理", 3) { Guid = handled.Guid }.UpdateDrawing(true, out text));
+            handled.Name = "改名";
+            Assert.Equal("已删除，不支持当前操作！", DrawingTests.Text(Refused(handled, NestData.Operation.Rename)));
+            Assert.Equal("已处理", org.Drawings.Find(d => d.Guid == handled.Guid).Name);
         }
 
         [Fact]

@@ -73,8 +73,14 @@ namespace CloudServer
                     if ((string)filter["region"] == "status")
                         status = (int)name;
                 }
-                return Ok(org.Jobs.Where(j => !j.IsDelete && j.Title.Contains(search)
-                    && (since == null || j.CreateAt >= since) && (status == null || j.Status == status)).ToList());
+                // The matches come with their ancestor folders, as the client builds its tree from the list.
+                var answer = new HashSet<JobRecord>();
+                foreach (var match in org.Jobs.Where(j => !j.IsDelete && j.Title.Contains(search)
+                    && (since == null || j.CreateAt >= since) && (status == null || j.Status == status)))
+                {
+                    for (var job = match; job != null && answer.Add(job); job = org.Job(job.ParentId)) { }
+                }
+                return Ok(org.Jobs.Where(answer.Contains).ToList());
             }));
             api.MapPost("/job/add", (HttpRequest request) => Handle(request, store, push, (org, body) =>
             {
@@ -122,8 +128,8 @@ namespace CloudServer
             }));
             api.MapPost("/drawing/status", (HttpRequest request) => Handle(request, store, null, (org, body) =>
             {
-                var drawing = org.Drawing((string)body["guid"]);
-                return drawing == null ? Refuse("图纸不存在！") : Ok(new { status = drawing.HandleStatus });
+                var drawing = org.Drawings.Find(d => d.Guid == (string)body["guid"]);
+                return drawing == null ? Refuse("图纸不存在！") : Ok(new { status = drawing.IsDelete ? 3 : drawing.HandleStatus });
             }));
             // A batch: drawings it does not know are passed over.
             api.MapPost("/drawing/update", (HttpRequest request) => Handle(request, store, push, (org, body) =>

@@ -9,11 +9,12 @@ namespace LanvaRix.CAD.Command
     {
         /// <summary>
         /// Shows the palette, built anew as logging in and out build it: the drawings panel for a signed-in user,
-        /// else the login.
+        /// else the login. A palette already showing is left as it is.
         /// </summary>
         [CommandMethod("ShowLanvaRixWindow")]
         public void ShowLanvaRixWindow()
         {
+            if (LanvaRixPaletteSet.Default.IsShowing) return;
             LanvaRixPaletteSet.Default.Clear();
             if (UserManager.Default.CurrentUser.IsLogining)
                 LanvaRixPaletteSet.Default.Add("图纸", new DrawingsPanel());
