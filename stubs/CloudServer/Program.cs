@@ -128,7 +128,8 @@ namespace CloudServer
             }));
             api.MapPost("/drawing/status", (HttpRequest request) => Handle(request, store, null, (org, body) =>
             {
-                var drawing = org.Drawings.Find(d => d.Guid == (string)body["guid"]);
+                var guid = (string)body["guid"];
+                var drawing = org.Drawings.Find(d => d.Guid == guid);
                 return drawing == null ? Refuse("图纸不存在！") : Ok(new { status = drawing.IsDelete ? 3 : drawing.HandleStatus });
             }));
             // A batch: drawings it does not know are passed over.
