@@ -52,6 +52,13 @@ namespace LanvaRix.Tests
             var order = JobTests.NewJob(-1, "订单", 1);
             var uploaded = Upload(order, "零件A", "A");
             var node = JobViewModel.ConvertFromJob(order);
+            // The records are read again from a file that cannot be parsed: it is kept aside before the next write.
+            var json = Path.Combine(Config.CacheDir, Config.JsonFile);
+            Directory.CreateDirectory(Path.GetDirectoryName(json));
+            File.WriteAllText(json, "[{\"guid\":");
+            // As the type's first use does; the static constructor has already run in this process.
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance;
+            typeof(DrawingJsonManager).GetField("_drawings", flags).SetValue(null, typeof(DrawingJsonManager).GetMethod("Ready", flags).Invoke(DrawingJsonManager.Default, null));
 
             var drawings = Drawing.GetDrawingsByJobID(order.ID);
             foreach (var drawing in drawings)
@@ -65,6 +72,7 @@ namespace LanvaRix.Tests
             var record = DrawingJsonManager.Default.FindByGuid(uploaded.Guid);
             Assert.Equal(order.ID, record.JobID);
             Assert.Equal("零件A", record.Name);
+            Assert.Contains(Directory.GetFiles(Path.GetDirectoryName(json), "*.bak"), f => File.ReadAllText(f) == "[{\"guid\":");
         }
 
         [Fact]
@@ -112,6 +120,9 @@ namespace LanvaRix.Tests
             Assert.False(doc.IsReadOnly);
             Assert.Equal("LINE 0,0 10,10", File.ReadAllText(drawing.LocalFilePath).Trim());
             Assert.Equal(drawing.LocalFilePath, DrawingJsonManager.Default.FindByGuid(drawing.Guid).LocalFilePath);
+            var downloaded = new ManualResetEventSlim();
+            new DrawingFile(drawing).DownLoadAsync((s, e) => downloaded.Set());
+            Assert.True(downloaded.Wait(10000));
 
             var handled = Upload(order, "零件B", "B");
             org.Drawing(handled.Guid).HandleStatus = 1;
@@ -173,7 +184,7 @@ namespace LanvaRix.Tests
             Assert.Equal("标准件", (string)libs["data"].Single()["name"]);
             var page = JObject.Parse(Api.ReadLibDrawings(7, user.UID, user.TeamCode));
             Assert.Equal(2, (int)page["data"]["total"]);
-            Assert.Equal("螺栓", (string)page["data"]["list"].Single()["drawing_name"]);
+            Assert.Equal(new[] { "螺栓", "螺母" }, page["data"]["list"].Select(d => (string)d["drawing_name"]));
         }
     }
 }

@@ -4,9 +4,11 @@ using LanvaRix.CAD.Model;
 using Newtonsoft.Json.Linq;
 using ObroNex.Handler;
 using System;
+using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using Xunit;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -69,6 +71,11 @@ namespace LanvaRix.Tests
             NestMessage message;
             var order = JobTests.NewJob(folder.ID, "订单", 1);
             Assert.True(new NestDataOperationExector(order, NestData.Operation.BeforeBlockUpload).Execute(out message));
+
+            // Nothing is pre-selected in the drawing: the block upload stops with its reason.
+            AcadApp.DocumentManager.Add("");
+            var block = new Drawing(0, order.ID, "块", 3) { ParentFullPath = @"\文件夹\订单", TempGuid = Guid.NewGuid().ToString("N") };
+            Assert.Equal("请先选择要上传的图形！", DrawingTests.Text(Refused(block, NestData.Operation.BlockUpload)));
         }
 
         [Fact]
@@ -98,18 +105,43 @@ namespace LanvaRix.Tests
             Assert.Equal("创建失败！", message.Title);
             Assert.Equal("上级目录不存在！", DrawingTests.Text(message));
 
+            var order = JobTests.NewJob(-1, "订单", 1);
+            string error;
+            var jobs = Job.GetJobs("", "", 2, out error);
+            var tree = new NestViewModelTree(jobs);
+            var node = Assert.Single(tree.Collected());
+            ((Job)node.Data).IsExpanded = true;
+            node.AddDrawing(0, new Drawing(0, order.ID, "零件A", 3) { Guid = "g1" });
+
             var url = Config.LanvaRixApiUrl;
+            var login = Config.EmartServerUrl;
             Config.LanvaRixApiUrl = "http://127.0.0.1:1/api";
+            Config.EmartServerUrl = "http://127.0.0.1:1";
             try
             {
-                string error;
                 Assert.Empty(Job.GetJobs("", "", 2, out error));
                 Assert.False(string.IsNullOrEmpty(error));
                 Assert.Null(Drawing.GetDrawingsByJobID(1));
+
+                // The drawings of an expanded order stay as they were when they cannot be read.
+                tree.Refresh(jobs);
+                Assert.Equal("零件A", Assert.Single(node.ViewModels).Name);
+
+                // A request that fails is told apart from an answer.
+                Assert.ThrowsAny<WebException>(() => Api.LoginRequest());
+                Assert.ThrowsAny<WebException>(() => Api.QueryLoginResult(1));
+
+                var file = Path.GetTempFileName();
+                var done = new ManualResetEventSlim();
+                Exception uploadError = null;
+                new Drawing(0, order.ID, "零件B", 3).Upload(file, null, "", null, (s, e) => { uploadError = e?.Error; done.Set(); });
+                Assert.True(done.Wait(10000));
+                Assert.IsAssignableFrom<WebException>(uploadError);
             }
             finally
             {
                 Config.LanvaRixApiUrl = url;
+                Config.EmartServerUrl = login;
             }
         }
     }

@@ -1,5 +1,5 @@
 // Stand-in for AutoCAD's database, editor and geometry types (not the real product): a drawing's objects are the
-// lines of its file; nothing can be picked, so a block written out of a selection is empty.
+// lines of its file; nothing can be picked, so there is never an implied selection.
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using System;
@@ -25,7 +25,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
     }
 
-    public class Database
+    public class Database : IDisposable
     {
         internal readonly List<string> Lines = new List<string>();
 
@@ -45,6 +45,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void DxfOut(string fileName, int precision, bool saveThumbnailImage)
         {
             File.WriteAllLines(fileName, Lines);
+        }
+
+        public void Dispose()
+        {
         }
     }
 
@@ -72,10 +76,10 @@ namespace Autodesk.AutoCAD.EditorInput
 {
     public class Editor
     {
-        /// <summary>Nothing is picked in the stand-in, so the implied selection is empty.</summary>
+        /// <summary>Nothing is picked in the stand-in: as with nothing pre-selected, there is no selection set.</summary>
         public PromptSelectionResult SelectImplied()
         {
-            return new PromptSelectionResult(new SelectionSet(new ObjectId[0]));
+            return new PromptSelectionResult(null);
         }
     }
 

@@ -107,11 +107,11 @@ namespace LanvaRix.CAD
         /// <returns></returns>
         public static string ReadLibDrawings(int libId, string uid, string orgCode)
         {
-            // Lists the drawings in one library directory, found by dir_id.
+            // Lists the drawings in one library directory, found by dir_id, on one page of up to 1000.
             LanvaRixRequest request = new LanvaRixRequest(string.Format("{0}/drawing/library/list", Config.LanvaRixApiUrl), UserManager.Default.CurrentUser);
             JsonData json = new JsonData();
             json["pageNum"] = 1;
-            json["pageSize"] = 1;
+            json["pageSize"] = 1000;
             json["dir_id"] = libId;
             request.PostData = json;
             return request.Post();
@@ -158,7 +158,7 @@ namespace LanvaRix.CAD
             // Replaces the file of an existing cloud drawing.
             LanvaRixRequest request = new LanvaRixRequest(string.Format("{0}/drawing/update_file", Config.LanvaRixApiUrl), UserManager.Default.CurrentUser);
             var guid = !string.IsNullOrEmpty(drawing.Guid) ? drawing.Guid : (!string.IsNullOrEmpty(drawing.TempGuid) ? drawing.TempGuid : "");
-            request.UploadDrawingFile(filePath,thumbPath, drawing.Guid, uploadProgressChangedEventHandler, uploadFileCompletedEventHandler,hash);
+            request.UploadDrawingFile(filePath,thumbPath, guid, uploadProgressChangedEventHandler, uploadFileCompletedEventHandler,hash);
         }
 
         /// <summary>

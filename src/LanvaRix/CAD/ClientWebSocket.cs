@@ -2,6 +2,7 @@ using LanvaRix.CAD.Utils;
 using ObroNex.utils;
 using Newtonsoft.Json;
 using System;
+using System.IO;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -47,14 +48,23 @@ namespace LanvaRix.CAD
                 Loop = true;
                 while (Loop)
                 {
+                    // The loop ends once the socket is gone or no longer open, as nothing more can be received.
                     if (_webSocket == null)
-                        continue;
+                        break;
                     if (_webSocket.State == WebSocketState.Open)
                     {
-                        // Each receive reads into a fresh 1024-byte buffer.
+                        // Each receive reads into a fresh 1024-byte buffer; the parts of a longer message are
+                        // joined until its end.
                         var data = new byte[1024];
-                        var result = await _webSocket.ReceiveAsync(new ArraySegment<byte>(data), CancellationToken.None);
-                        var lastbyte = TextUtil.ByteCut(data);
+                        var message = new MemoryStream();
+                        WebSocketReceiveResult result;
+                        do
+                        {
+                            result = await _webSocket.ReceiveAsync(new ArraySegment<byte>(data), CancellationToken.None);
+                            message.Write(data, 0, result.Count);
+                        }
+                        while (!result.EndOfMessage);
+                        var lastbyte = TextUtil.ByteCut(message.ToArray());
 
                         if (lastbyte.Length == 0)
                             continue;
@@ -65,6 +75,8 @@ namespace LanvaRix.CAD
                         var nestMessage = JsonConvert.DeserializeObject<WebSocketMessage>(json);
                         webSocketHandler(nestMessage.PayLoad);
                     }
+                    else
+                        break;
                 }
             }
             catch (Exception ex)

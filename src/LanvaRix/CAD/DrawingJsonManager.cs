@@ -100,7 +100,8 @@ namespace LanvaRix.CAD
                     var json = sb.ToString();
                     if (!string.IsNullOrEmpty(json))
                     {
-                        // A parse error is logged and leaves the empty list.
+                        // A parse error is logged and leaves the empty list; the unreadable file is
+                        // copied aside first, so the next write does not lose its records.
                         drawings = JsonConvert.DeserializeObject<List<Drawing>>(json);
                     }
 
@@ -108,6 +109,7 @@ namespace LanvaRix.CAD
                 catch (Exception e)
                 {
                     Logger.LogError("", "", e);
+                    File.Copy(DrawingsJsonPath, string.Format("{0}.{1:yyyyMMddHHmmss}.bak", DrawingsJsonPath, DateTime.Now), true);
                 }
                 finally
                 {

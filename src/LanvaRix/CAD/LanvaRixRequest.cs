@@ -66,8 +66,8 @@ namespace LanvaRix.CAD
 
         private byte[] ReadFileToBytes(string file)
         {
-            // A missing file throws, but a read error is logged and returns null, which the upload
-            // methods treat as "leave this part out".
+            // A missing file throws, and so does a read error once it is logged, so no upload goes
+            // out without its file.
             if (!File.Exists(file))
                 throw new FileNotFoundException();
 
@@ -85,8 +85,8 @@ namespace LanvaRix.CAD
                 catch (Exception ex)      // 处理 System.IO.IOException
                 {
                     Logger.LogError("ReadFileToBytes failed!" + ex.Message, "", ex);
+                    throw;
                 }
-                return null;
             }
 
         }

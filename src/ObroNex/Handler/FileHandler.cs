@@ -126,7 +126,7 @@ namespace ObroNex.Handler
         {
 
             // This is cleared first, so the drawing counts as closed even when the method returns
-            // early below.
+            // early below; only a vetoed close keeps it loaded.
             drawing.IsLoading = false;
             Document document = senderObj as Document;
             if (document != null && document.IsReadOnly)
@@ -161,6 +161,7 @@ namespace ObroNex.Handler
                 System.Windows.Forms.MessageBox.Show("请先保存图纸再上传！", "云排样",
                              System.Windows.Forms.MessageBoxButtons.OK,
                                  System.Windows.Forms.MessageBoxIcon.Hand);
+                drawing.IsLoading = true;
                 docBegClsEvtArgs.Veto();
                 return;
             }

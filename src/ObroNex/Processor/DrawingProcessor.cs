@@ -5,6 +5,7 @@ using Autodesk.AutoCAD.Geometry;
 using LanvaRix.CAD;
 using LanvaRix.CAD.Model;
 using LanvaRix.CAD.Utils;
+using ObroNex.Model;
 using ObroNex.ui.windows;
 using ObroNex.utils;
 using Notifications.Wpf;
@@ -83,8 +84,9 @@ namespace ObroNex.Processor
             message = string.Empty;
             var dispatcher = Dispatcher.CurrentDispatcher;
 
-            // The delete runs in the background and its result is never observed. The method
-            // always returns true, so the chain carries on before the files are gone.
+            // The delete runs in the background and is waited for, so the caller learns whether the
+            // files are gone, and why not.
+            var error = string.Empty;
             var t_process = new Task<bool>(() =>
                                 {
                                     try
@@ -95,13 +97,17 @@ namespace ObroNex.Processor
                                     }
                                     catch (Exception e)
                                     {
+                                        Logger.LogError($"drawing delete failed!", "", e);
+                                        error = e.Message;
                                         return false;
                                     }
 
                                     return true;
                                 });
             t_process.Start();
-            return true;
+            var deleted = t_process.Result;
+            message = error;
+            return deleted;
         }
 
         public bool Load(DocumentBeginCloseEventHandler beginCloseHandler, CommandEventHandler commandEventHandler, out string message)
@@ -166,32 +172,43 @@ namespace ObroNex.Processor
         private void Wblock()
         {
             // The document must be locked because this runs outside a CAD command context. The
-            // lock is released at the end.
+            // lock is released at the end, also when the block cannot be written.
             var docLock = Application.DocumentManager.MdiActiveDocument.LockDocument();
-            SelectionSet selResult = Application.DocumentManager.MdiActiveDocument.Editor.SelectImplied().Value;
-            ObjectIdCollection ids = new ObjectIdCollection();
-            foreach (ObjectId id in selResult.GetObjectIds())
+            string path;
+            try
             {
-                ids.Add(id);
+                SelectionSet selResult = Application.DocumentManager.MdiActiveDocument.Editor.SelectImplied().Value;
+                // The selection is taken from the implied (pre-selected) set. With nothing selected,
+                // Value is null and there is no block to upload.
+                if (selResult == null)
+                    throw new InvalidOperationException("请先选择要上传的图形！");
+                ObjectIdCollection ids = new ObjectIdCollection();
+                foreach (ObjectId id in selResult.GetObjectIds())
+                {
+                    ids.Add(id);
+                }
+                using (Database db = Application.DocumentManager.MdiActiveDocument.Database.Wblock(ids, new Point3d()))
+                {
+                    path = drawingFile.CachePath;
+                    dp_drawing.Extension = dp_drawing.DefaultExtension;
+                    using (Transaction trans = db.TransactionManager.StartTransaction())
+                    {
+                        if (dp_drawing.Format == DrawingFormat.Dwg)
+                        {
+                            db.SaveAs(path, DwgVersion.AC1032);
+                        }
+                        else
+                        {
+                            db.DxfOut(path, 1, true);
+                        }
+                        trans.Commit();
+                    }
+                }
             }
-            // The selection is taken from the implied (pre-selected) set. With nothing selected,
-            // Value may be null.
-            Database db = Application.DocumentManager.MdiActiveDocument.Database.Wblock(ids, new Point3d());
-            string path = drawingFile.CachePath;
-            dp_drawing.Extension = dp_drawing.DefaultExtension;
-            using (Transaction trans = db.TransactionManager.StartTransaction())
+            finally
             {
-                if (dp_drawing.Format == DrawingFormat.Dwg)
-                {
-                    db.SaveAs(path, DwgVersion.AC1032);
-                }
-                else
-                {
-                    db.DxfOut(path, 1, true);
-                }
-                trans.Commit();
+                docLock.Dispose();
             }
-            docLock.Dispose();
 
             dp_drawing.IsLoading = false;
             dp_drawing.LocalFilePath = path;
@@ -216,42 +233,53 @@ namespace ObroNex.Processor
             timer.Start();
             Task<bool> t_upload = new Task<bool>(() =>
             {
-                dp_drawing.IsUpLoading = true;
-
-                string filePath = VerifyDrawingFile();
-
-                //hash验证
-                AutoResetEvent[] waitHandles = new AutoResetEvent[2];
-                waitHandles[0] = new AutoResetEvent(false);
-                waitHandles[1] = new AutoResetEvent(false);
-                Task<string> hash = HashDrawing(filePath, waitHandles[0]);
-                // Waiting on Result blocks until the hash is done. The remote comparison needs it.
-                string drawingHash = hash.Result;
-                Drawing remoteDrawing = Drawing.GetDrawingDetail(dp_drawing.AnyGuid);
-                if (remoteDrawing != null && remoteDrawing.Hash == drawingHash)
+                try
                 {
+                    dp_drawing.IsUpLoading = true;
+
+                    string filePath = VerifyDrawingFile();
+
+                    //hash验证
+                    AutoResetEvent[] waitHandles = new AutoResetEvent[2];
+                    waitHandles[0] = new AutoResetEvent(false);
+                    waitHandles[1] = new AutoResetEvent(false);
+                    Task<string> hash = HashDrawing(filePath, waitHandles[0]);
+                    // Waiting on Result blocks until the hash is done. The remote comparison needs it.
+                    string drawingHash = hash.Result;
+                    Drawing remoteDrawing = Drawing.GetDrawingDetail(dp_drawing.AnyGuid);
+                    if (remoteDrawing != null && remoteDrawing.Hash == drawingHash)
+                    {
+                        timer.Stop();
+                        timer.Dispose();
+                        dispatcher.BeginInvoke(new Action(() =>
+                        {
+                            uploadControl.Success();
+                            notificationManager.Hide(TimeSpan.FromSeconds(2));
+                            uploaded = true;
+                            dp_drawing.IsUpLoading = false;
+
+                        }));
+
+
+                        return true;
+                    }
+                    Task<string> thumb = ThumbDrawing(filePath, waitHandles[1]);
+                    thumbPath = thumb.Result;
+                    // Both tasks have already been awaited through Result, so this wait returns as
+                    // soon as both events are set.
+                    WaitHandle.WaitAll(waitHandles);
                     timer.Stop();
                     timer.Dispose();
-                    dispatcher.BeginInvoke(new Action(() =>
-                    {
-                        uploadControl.Success();
-                        notificationManager.Hide(TimeSpan.FromSeconds(2));
-                        uploaded = true;
-                        dp_drawing.IsUpLoading = false;
-
-                    }));
-
-
-                    return true;
+                   return  dp_drawing.Upload(filePath, thumbPath, drawingHash, FileUploadProgressChanged, FileUploadCompleted); 
                 }
-                Task<string> thumb = ThumbDrawing(filePath, waitHandles[1]);
-                thumbPath = thumb.Result;
-                // Both tasks have already been awaited through Result, so this wait returns as
-                // soon as both events are set.
-                WaitHandle.WaitAll(waitHandles);
-                timer.Stop();
-                timer.Dispose();
-               return  dp_drawing.Upload(filePath, thumbPath, drawingHash, FileUploadProgressChanged, FileUploadCompleted); 
+                catch (Exception e)
+                {
+                    // Whatever step failed, the timer ends and the failure is shown.
+                    Logger.LogError($"drawing upload failed!", "", e);
+                    timer.Dispose();
+                    UploadFailed(e.GetBaseException().Message);
+                    return false;
+                }
             });
 
 
@@ -313,6 +341,23 @@ namespace ObroNex.Processor
         private void FileUploadCompleted(object sender, UploadFileCompletedEventArgs e)
         {
             dp_drawing.IsUpLoading = false;
+            if (e.Error != null || e.Cancelled)
+                UploadFailed(e.Cancelled ? "上传已取消！" : e.Error.Message);
+        }
+
+        /// <summary>
+        /// Ends a failed upload: the progress notification closes, the error is shown and the
+        /// thumbnail is removed.
+        /// </summary>
+        private void UploadFailed(string message)
+        {
+            dp_drawing.IsUpLoading = false;
+            dispatcher.BeginInvoke(new Action(() =>
+            {
+                notificationManager.Hide(TimeSpan.Zero);
+                NortevanNotification.ShowError("上传失败！", message);
+                if (File.Exists(thumbPath)) File.Delete(thumbPath);
+            }));
         }
 
         private void FileUploadProgressChanged(object sender, UploadProgressChangedEventArgs e)
@@ -342,6 +387,7 @@ namespace ObroNex.Processor
         public bool Rename(string newName, out string message)
         {
             message = string.Empty;
+            var error = string.Empty;
             var t_process = new Task(() =>
                                 {
                                     try
@@ -359,17 +405,21 @@ namespace ObroNex.Processor
                                         {
                                             File.Move(dp_drawing.LocalFilePath, newPath);
                                             // After the move, the old folder is emptied of every
-                                            // remaining file and then removed.
+                                            // remaining file and then removed, unless it is the
+                                            // new folder itself.
                                             string oldDir = dp_drawing.LocalFilePath.Substring(0, dp_drawing.LocalFilePath.LastIndexOf("\\"));
-                                            string[] remainFiles = Directory.GetFiles(oldDir);
-                                            if (remainFiles.Length > 0)
+                                            if (!string.Equals(oldDir, dir, StringComparison.OrdinalIgnoreCase))
                                             {
-                                                foreach (var remainFile in remainFiles)
+                                                string[] remainFiles = Directory.GetFiles(oldDir);
+                                                if (remainFiles.Length > 0)
                                                 {
-                                                    File.Delete(remainFile);
+                                                    foreach (var remainFile in remainFiles)
+                                                    {
+                                                        File.Delete(remainFile);
+                                                    }
                                                 }
+                                                Directory.Delete(oldDir);
                                             }
-                                            Directory.Delete(oldDir);
                                         }
                                         // This is set even when no local file exists, so the path
                                         // always follows the new name.
@@ -377,13 +427,16 @@ namespace ObroNex.Processor
                                     }
                                     catch (Exception e)
                                     {
-                                        // Failures are only logged. The caller already got true,
-                                        // so the chain carries on regardless.
+                                        // A failure is logged and reported to the caller, which
+                                        // waits for the rename.
                                         Logger.LogError($"drawing rename failed!", "", e);
+                                        error = e.Message;
                                     }
                                 });
             t_process.Start();
-            return true;
+            t_process.Wait();
+            message = error;
+            return string.IsNullOrEmpty(error);
         }
 
 
@@ -448,10 +501,12 @@ namespace ObroNex.Processor
         }
 
         /// <summary>
-        /// After Dispose the inner timer is null, so calling Start or Stop again would throw.
+        /// After Dispose the inner timer is null, so calling Start or Stop again would throw; a
+        /// second Dispose does nothing.
         /// </summary>
         public void Dispose()
         {
+            if (_timer == null) return;
             _timer.Dispose();
             _timer = null;
         }

@@ -305,13 +305,15 @@ namespace LanvaRix.CAD.Model
 
                 var savePath = thumbPath;
                 ProcessStartInfo startInfo = new ProcessStartInfo(exePath, $"\"{LocalFilePath}\" \"{savePath}\"");
-                Process p = new Process();
-                startInfo.CreateNoWindow = true;
-                startInfo.UseShellExecute = false;
-                p.StartInfo = startInfo;
-                p.Start();
-                p.WaitForExit();
-                return savePath;
+                using (Process p = new Process())
+                {
+                    startInfo.CreateNoWindow = true;
+                    startInfo.UseShellExecute = false;
+                    p.StartInfo = startInfo;
+                    p.Start();
+                    p.WaitForExit();
+                    return savePath;
+                }
             }
             catch (Exception ex)
             {

@@ -1,5 +1,6 @@
 using ObroNex.utils;
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Net;
 
@@ -214,16 +215,15 @@ namespace LanvaRix.CAD.Model
 
         /// <summary>
         /// The handlers are attached before the download starts, so the first events are not
-        /// missed.
+        /// missed. The client is released once the file is written.
         /// </summary>
-        public void DownLoadAsync(DownloadDataCompletedEventHandler downloadCompleted = null, DownloadProgressChangedEventHandler downloadChanged = null)
+        public void DownLoadAsync(AsyncCompletedEventHandler downloadCompleted = null, DownloadProgressChangedEventHandler downloadChanged = null)
         {
-            using (WebClient webClient = new WebClient())
-            {
-                webClient.DownloadDataCompleted += downloadCompleted;
-                webClient.DownloadProgressChanged += downloadChanged;
-                webClient.DownloadFileAsync(new Uri(_drawing.FileUrl), RemotePath);
-            }
+            WebClient webClient = new WebClient();
+            webClient.DownloadFileCompleted += downloadCompleted;
+            webClient.DownloadFileCompleted += (sender, e) => webClient.Dispose();
+            webClient.DownloadProgressChanged += downloadChanged;
+            webClient.DownloadFileAsync(new Uri(_drawing.FileUrl), RemotePath);
         }
 
         public void DownLoad(string url)

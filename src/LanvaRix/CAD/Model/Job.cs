@@ -31,8 +31,7 @@ namespace LanvaRix.CAD.Model
         public static List<Job> GetJobs(string search, string time, int status, out string errMsg)
         {
             JToken data;
-            var response = Api.ReadJobs(search, time, status);
-            if (Send(response, out data, out errMsg))
+            if (Send(() => Api.ReadJobs(search, time, status), out data, out errMsg))
             {
                 return data.ToObject<List<Job>>();
             }
@@ -45,7 +44,7 @@ namespace LanvaRix.CAD.Model
         public override bool New(out string message)
         {
             JToken data;
-            if (!Send(Api.AddJob(this), out data, out message)) return false;
+            if (!Send(() => Api.AddJob(this), out data, out message)) return false;
             ID = data.ToObject<int>();
             return true;
         }
@@ -53,14 +52,14 @@ namespace LanvaRix.CAD.Model
         public override bool Delete(out string message)
         {
             JToken data;
-            return Send(Api.UpdateJob(this, true), out data, out message);
+            return Send(() => Api.UpdateJob(this, true), out data, out message);
         }
 
         public override bool Rename(string name, out string message)
         {
             JToken data;
             Name = name;
-            return Send(Api.UpdateJob(this, false), out data, out message);
+            return Send(() => Api.UpdateJob(this, false), out data, out message);
         }
 
         public override bool Save()
@@ -91,15 +90,17 @@ namespace LanvaRix.CAD.Model
         }
 
         /// <summary>
-        /// Reads the service's answer. A failed request hands back its error text instead of JSON, and that text
-        /// becomes the message.
+        /// Sends the request and reads the service's answer. A request that fails, or an answer that is not
+        /// the service's JSON, gives its error text as the message.
         /// </summary>
-        private static bool Send(string response, out JToken data, out string message)
+        private static bool Send(Func<string> request, out JToken data, out string message)
         {
             data = null;
             message = string.Empty;
+            string response = null;
             try
             {
+                response = request();
                 var result = JsonConvert.DeserializeObject<NestResponseResult<JToken>>(response);
                 data = result.Data;
                 if (!result.Success) message = result.Msg;
@@ -107,7 +108,7 @@ namespace LanvaRix.CAD.Model
             }
             catch (Exception ex)
             {
-                message = response;
+                message = ex.Message;
                 Logger.LogError("job request failed!", response, ex);
                 return false;
             }

@@ -86,6 +86,19 @@ namespace LanvaRix.CAD.Model
             }
         }
 
+        /// <summary>
+        /// The node, its drawing and the NestData name all take the name the server gives.
+        /// </summary>
+        public void RenameDrawing(string anyGuid, string name)
+        {
+            foreach (var vm in ViewModels.Where(vm => vm.Data is Drawing && (vm.Data as Drawing).AnyGuid == anyGuid))
+            {
+                (vm.Data as Drawing).Name = name;
+                vm.Data.Name = name;
+                vm.Name = name;
+            }
+        }
+
         public void RemoveChild(int id)
         {
             var node = ViewModels.FirstOrDefault(vm => vm.Data is Job && vm.Data.ID == id);

@@ -193,8 +193,9 @@ namespace LanvaRix.CAD.Model
                 }
             }
             Job job = nvm.Data as Job;
-            // A failed request returns null, which makes AddedDrawings throw on Count.
+            // A failed request returns null: the drawings shown stay as they are.
             List<Drawing> drawings = Drawing.GetDrawingsByJobID(job.ID);
+            if (drawings == null) return;
            
             var addedDrawings = AddedDrawings(originDrawings,drawings);
             if (addedDrawings != null && addedDrawings.Count > 0)
@@ -211,6 +212,14 @@ namespace LanvaRix.CAD.Model
                 foreach (Drawing drawing in deleteDrawings)
                 {
                     nvm.RemoveDrawing(drawing.AnyGuid);
+                }
+            }
+            var renamedDrawings = RenamedDrawings(originDrawings, drawings);
+            if (renamedDrawings != null && renamedDrawings.Count > 0)
+            {
+                foreach (Drawing drawing in renamedDrawings)
+                {
+                    nvm.RenameDrawing(drawing.AnyGuid, drawing.Name);
                 }
             }
             var handledDrawings = HandledDrawings(originDrawings, drawings);

@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Text;
 
 namespace LanvaRix.CAD.Utils
@@ -34,8 +35,9 @@ namespace LanvaRix.CAD.Utils
         }
 
         /// <summary>
-        /// Sends in the background. Progress reaches 100 once the answer is in; the completed handler then runs,
-        /// with no event data, as the request was sent as data rather than as one file.
+        /// Sends in the background. Progress reaches 100 once the answer is in; the completed handler then runs
+        /// with the answer, or the error or cancellation that ended the request. The request is sent as data, so
+        /// the file event's arguments are made through their internal constructor, the only one there is.
         /// </summary>
         public void Upload(string url, UploadProgressChangedEventHandler uploadProgressChanged, UploadFileCompletedEventHandler uploadFileCompleted)
         {
@@ -52,7 +54,9 @@ namespace LanvaRix.CAD.Utils
             {
                 if (e.Error != null)
                     Logger.LogError("upload failed!", url, e.Error);
-                uploadFileCompleted?.Invoke(sender, null);
+                var args = (UploadFileCompletedEventArgs)Activator.CreateInstance(typeof(UploadFileCompletedEventArgs), BindingFlags.Instance | BindingFlags.NonPublic, null,
+                    new object[] { e.Error == null && !e.Cancelled ? e.Result : null, e.Error, e.Cancelled, e.UserState }, null);
+                uploadFileCompleted?.Invoke(sender, args);
                 client.Dispose();
             };
             client.UploadDataAsync(new Uri(url), "POST", _body.ToArray());

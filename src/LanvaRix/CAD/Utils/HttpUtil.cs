@@ -9,8 +9,8 @@ using System.Text;
 namespace LanvaRix.CAD.Utils
 {
     /// <summary>
-    /// Both wrappers return the exception message instead of throwing, so callers see a failure as
-    /// ordinary response text.
+    /// Both wrappers log a failed request and throw it on, so callers never take the error for a
+    /// response.
     /// </summary>
     public class HttpUtil
     {
@@ -29,7 +29,8 @@ namespace LanvaRix.CAD.Utils
             }
             catch (Exception e)
             {
-                result = e.Message;
+                Logger.LogError("http get failed!", url, e);
+                throw;
             }
             return result;
         }
@@ -47,7 +48,7 @@ namespace LanvaRix.CAD.Utils
 
                 Console.WriteLine("http post data:" + postData);
 
-                byte[] bytes = Encoding.GetEncoding("UTF-8").GetBytes(postData);
+                byte[] bytes = client.Encoding.GetBytes(postData);
                 // With no content type the body is labelled as form data.
                 if (contentType == null)
                 {
@@ -91,15 +92,16 @@ namespace LanvaRix.CAD.Utils
                     return "";
                 }
                 var resultBytes = client.UploadData(new Uri(url), "POST", bytes);
-                // The response bytes are decoded as UTF-8, whatever the encoding argument was.
-                result = Encoding.GetEncoding("UTF-8").GetString(resultBytes);
+                // The body and the response are in the encoding argument, UTF-8 when none is given.
+                result = client.Encoding.GetString(resultBytes);
 
                 Console.WriteLine("http result:" + result);
                 return result;
             }
             catch (Exception e)
             {
-                return e.Message;
+                Logger.LogError("http post failed!", url, e);
+                throw;
             }
         }
     }

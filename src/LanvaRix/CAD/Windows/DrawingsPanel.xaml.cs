@@ -79,6 +79,8 @@ namespace LanvaRix.CAD.Windows
             Unloaded += (sender, e) =>
             {
                 LanvaRixPluginApplication.LastSelectedJob = null;
+                // A panel taken off the palette stops listening; Loaded connects again if it comes back.
+                _websocket.Close();
             };
             LanvaRixPaletteSet.Default.StateChanged = StateChanged;
 
@@ -500,7 +502,15 @@ namespace LanvaRix.CAD.Windows
                 observableNestViewModel.IsLoading = true;
 
                 string errMsg;
-                jobs = Job.GetJobs(searchKey, filterTimeStr, filterStatus, out errMsg);
+                var loadedJobs = Job.GetJobs(searchKey, filterTimeStr, filterStatus, out errMsg);
+                // A failed or refused query is shown, and the tree keeps what it holds.
+                if (!string.IsNullOrEmpty(errMsg))
+                {
+                    NortevanNotification.ShowError(errMsg);
+                    e.Cancel = true;
+                    return;
+                }
+                jobs = loadedJobs;
             }
             catch (Exception ex)
             {
@@ -513,6 +523,7 @@ namespace LanvaRix.CAD.Windows
             CancelLoadingAnimation();
             
             observableNestViewModel.IsLoading = false;
+            if (e.Cancelled) return;
 
             // A refresh merges new jobs into the existing tree so expansion and selection survive.
             // Otherwise the tree is cleared and ItemsSource is rebound.
@@ -861,13 +872,14 @@ namespace LanvaRix.CAD.Windows
             if (lastTreeViewItem == null) return null;
 
             TextBox resultTextbox = null;
-            // PART_Header is the TreeViewItem template part that holds the node content. Each call
-            // adds another IsVisibleChanged subscription to the same TextBox.
+            // PART_Header is the TreeViewItem template part that holds the node content. The
+            // IsVisibleChanged handler is taken off first, so the TextBox holds it once.
             var header = lastTreeViewItem.Template.FindName("PART_Header", lastTreeViewItem) as ContentPresenter;
             if (header != null)
             {
                 resultTextbox = header.ContentTemplate.FindName("NodeNameTbx", header) as TextBox;
 
+                resultTextbox.IsVisibleChanged -= NameBoxVisibleChanged;
                 resultTextbox.IsVisibleChanged += NameBoxVisibleChanged;
             }
 
@@ -939,6 +951,8 @@ namespace LanvaRix.CAD.Windows
             NestMessage msg;
 
             NestDataOperationExector nestDataOperation = null;
+            // A rename that fails gives the node back its saved name, so the same name can be tried again.
+            var savedName = nvm.Data.Name;
             if (nvm.IsNew)
             {
                 // A new node always saves, even under its default name. An existing node saves
@@ -972,6 +986,11 @@ namespace LanvaRix.CAD.Windows
             }
             else
             {
+                if (!nvm.IsNew)
+                {
+                    nvm.Data.Name = savedName;
+                    nvm.Name = savedName;
+                }
                 if (msg != null)
                 {
                     msg.Title = nvm.IsNew ? "创建失败！" : "更新失败！";

@@ -91,18 +91,30 @@ namespace LanvaRix.CAD.Windows
             //引导二维码
             //需要扫描的字符串
             string qrcodeContent = string.Format("{0}/wxauth/authurl.aspx?ID={1}", Config.SaaSServerUrl, response.Data);//指向web server的地址，再由web进行跳转到Tencent扫描页面
+            // A regenerated code replaces the one shown before, which is released.
+            if (QRCodeBitmap != null) QRCodeBitmap.Dispose();
             QRCodeBitmap = QRCodeUtil.Create(qrcodeContent);
         }
 
         private void LoadQrCodeCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // RunWorkerCompleted runs on the UI thread, so the Image control can be set here.
+            // RunWorkerCompleted runs on the UI thread, so the Image control can be set here. When the
+            // request or the code failed, the error is shown and the login button is offered again.
+            if (e.Error != null)
+            {
+                System.Windows.MessageBox.Show(e.Error.Message);
+                LoginPanel.Visibility = Visibility.Visible;
+                QRCodePanel.Visibility = Visibility.Hidden;
+                return;
+            }
             IntPtr ptr = QRCodeBitmap.GetHbitmap();
 
             //把Bitmap实例转为BitmapSource实例
             BitmapSource bs = Imaging.CreateBitmapSourceFromHBitmap(ptr,
                 IntPtr.Zero, System.Windows.Int32Rect.Empty,
                 BitmapSizeOptions.FromEmptyOptions());
+            // The BitmapSource holds its own copy, so the GDI bitmap is released at once.
+            DeleteObject(ptr);
             //把BitmapSource实例设置为Image控件的Source源
             QRCodeImg.Source = bs;
 
@@ -124,19 +136,16 @@ namespace LanvaRix.CAD.Windows
             try
             {
                 // Waits 200 ms per query. An empty result means the code is not scanned yet, and
-                // the method calls itself to ask again.
-                System.Threading.Thread.Sleep(200);
-                LoginResult = Api.QueryLoginResult(ReqID);
-                if (!string.IsNullOrEmpty(LoginResult))
-                {
-                    User user = User.ReadUserInfo(LoginResult);
-                    UserManager.Default.CurrentUser = user;
-                }
-                else
+                // the loop asks again.
+                do
                 {
                     //继续轮询
-                    ReadUser();
+                    System.Threading.Thread.Sleep(200);
+                    LoginResult = Api.QueryLoginResult(ReqID);
                 }
+                while (string.IsNullOrEmpty(LoginResult));
+                User user = User.ReadUserInfo(LoginResult);
+                UserManager.Default.CurrentUser = user;
             }
             catch (Exception ex)
             {
@@ -150,6 +159,9 @@ namespace LanvaRix.CAD.Windows
                 }));
             }
         }
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         private void PollingCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
