@@ -64,16 +64,16 @@ namespace LanvaRix.CAD
                             message.Write(data, 0, result.Count);
                         }
                         while (!result.EndOfMessage);
-                        var lastbyte = TextUtil.ByteCut(message.ToArray());
+                        var receivedBytes = TextUtil.ByteCut(message.ToArray());
 
-                        if (lastbyte.Length == 0)
+                        if (receivedBytes.Length == 0)
                             continue;
 
-                        var json = System.Text.Encoding.UTF8.GetString(lastbyte, 0, lastbyte.Length);
+                        var json = System.Text.Encoding.UTF8.GetString(receivedBytes, 0, receivedBytes.Length);
                         // The envelope's payload is base64. The handler gets the decoded text from
                         // PayLoad.
-                        var nestMessage = JsonConvert.DeserializeObject<WebSocketMessage>(json);
-                        webSocketHandler(nestMessage.PayLoad);
+                        var webSocketMessage = JsonConvert.DeserializeObject<WebSocketMessage>(json);
+                        webSocketHandler(webSocketMessage.PayLoad);
                     }
                     else
                         break;

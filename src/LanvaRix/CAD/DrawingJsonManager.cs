@@ -278,11 +278,11 @@ namespace LanvaRix.CAD
                 {
                     // Round-tripping through JsonSerializer yields a JToken whose ToString is
                     // indented JSON, so the file is written pretty-printed.
-                    using (var writer = new StringReader(JsonConvert.SerializeObject(_drawings)))
+                    using (var stringReader = new StringReader(JsonConvert.SerializeObject(_drawings)))
                     {
-                        using (var reader = new JsonTextReader(writer))
+                        using (var jsonReader = new JsonTextReader(stringReader))
                         {
-                            var val = new JsonSerializer().Deserialize(reader);
+                            var val = new JsonSerializer().Deserialize(jsonReader);
                             sw.Write(val);
                             sw.Flush();
                             return true;

@@ -110,9 +110,9 @@ namespace LanvaRix.CAD
                 byte[] thumbBytes = ReadFileToBytes(thumbPath);
                 // The thumbnail part is named after the drawing's full path with its last four
                 // characters swapped, e.g. plan.dwg becomes plan.png.
-                string thumbPath2 = $"{fileFullName.Substring(0, fileFullName.Length - 4)}.png";
+                string thumbFileName = $"{fileFullName.Substring(0, fileFullName.Length - 4)}.png";
                 if (thumbBytes != null)
-                    client.SetFieldValue("thumbnails", thumbPath2, "application/octet-stream", thumbBytes);
+                    client.SetFieldValue("thumbnails", thumbFileName, "application/octet-stream", thumbBytes);
             }
             client.Upload(_url, uploadProgressChangedEventHandler, uploadFileCompletedEventHandler);
         }

@@ -140,8 +140,8 @@ namespace ObroNex.Handler
                 return;
             }
 
-            var drwingJsonList = DrawingJsonManager.Default.FindByGuid(drawing.AnyGuid);
-            if (drwingJsonList == null)
+            var drawingRecord = DrawingJsonManager.Default.FindByGuid(drawing.AnyGuid);
+            if (drawingRecord == null)
             {
                 return;
             }
@@ -168,8 +168,8 @@ namespace ObroNex.Handler
 
             NestMessage nMessage;
             // The upload goes through the full handler chain, so the status checks apply here too.
-            var iNestBuilder = new NestDataOperationExector(drawing, NestData.Operation.Upload);
-            var uploaded = iNestBuilder.Execute(out nMessage);
+            var executor = new NestDataOperationExector(drawing, NestData.Operation.Upload);
+            var uploaded = executor.Execute(out nMessage);
             if (!uploaded && nMessage != null)
                 nMessage.Show();
         }

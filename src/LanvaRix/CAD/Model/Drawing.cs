@@ -263,8 +263,8 @@ namespace LanvaRix.CAD.Model
             int result = 0;
             if (!string.IsNullOrEmpty(Guid))
             {
-                var r = Api.GetDrawingStatus(Guid);
-                var returnResult= JsonConvert.DeserializeObject<NestResponseResult<DrawingStatus>>(r);
+                var response = Api.GetDrawingStatus(Guid);
+                var returnResult= JsonConvert.DeserializeObject<NestResponseResult<DrawingStatus>>(response);
                 if (returnResult.Status == 0)
                 {
                     var status = returnResult.Data;

@@ -34,9 +34,9 @@ namespace LanvaRix.CAD.Utils
             {
                 FileStream streamR = new FileStream(filePath, FileMode.Open);
 
-                MD5CryptoServiceProvider txproider=new MD5CryptoServiceProvider ();
+                MD5CryptoServiceProvider md5Provider=new MD5CryptoServiceProvider ();
 
-                byte[] fileMD5 = txproider.ComputeHash(streamR);
+                byte[] fileMD5 = md5Provider.ComputeHash(streamR);
 
                 streamR.Close();
 

@@ -39,10 +39,10 @@ namespace LanvaRix.CAD.Windows
         {
             this.Close();
             NestMessage nm;
-            var hand = new NestDataOperationExector(_drawing, Operation.Load);
+            var executor = new NestDataOperationExector(_drawing, Operation.Load);
             // If a normal load fails and returns a message, that message's Yes action offers a
             // read-only load instead.
-            if (!hand.Execute(out nm) && nm != null)
+            if (!executor.Execute(out nm) && nm != null)
             {
                 nm.YesAction = LoadDrawingReadOnly;
                 nm.Show();
@@ -53,10 +53,10 @@ namespace LanvaRix.CAD.Windows
         {
             if (_drawing != null)
             {
-                NestMessage nm2;
-                var hand3 = new NestDataOperationExector(_drawing, Operation.LoadReadOnly);
-                if (!hand3.Execute(out nm2) && nm2 != null)
-                    nm2.Show();
+                NestMessage nm;
+                var executor = new NestDataOperationExector(_drawing, Operation.LoadReadOnly);
+                if (!executor.Execute(out nm) && nm != null)
+                    nm.Show();
             }
         }
 
