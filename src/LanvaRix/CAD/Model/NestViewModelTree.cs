@@ -31,7 +31,7 @@ namespace LanvaRix.CAD.Model
             vms = JobViewModel.ConvertFromJobs(jobs);
         }
 
-        public List<NestViewModel> ViewModes { get { return vms; } }     
+        public List<NestViewModel> ViewModels { get { return vms; } }     
         public string FullPathOfNode(int ID)
         {
             return FullPathOfNode(Find(ID),"");
@@ -83,7 +83,7 @@ namespace LanvaRix.CAD.Model
         /// </summary>
         public ObservableCollection<NestViewModel> Collected()
         {
-           List<NestViewModel> sortedVms=NestViewModel.ReorganizedAsTreeNodes(ViewModes);
+           List<NestViewModel> sortedVms=NestViewModel.ReorganizedAsTreeNodes(ViewModels);
             foreach(NestViewModel vm in sortedVms)
             {
                 if(!DataLoaded(vm))
@@ -98,18 +98,18 @@ namespace LanvaRix.CAD.Model
         /// Diffs run against the previous job list, so it must be replaced only after all four
         /// passes; assigning it first would make every diff empty.
         /// </summary>
-        public void Refresh(List<Job> _jobs)
+        public void Refresh(List<Job> newJobs)
         {
-            NotifyJobsChanged(AddedJobs(_jobs), NestData.Operation.New);
-            NotifyJobsChanged(DeletedJobs(_jobs), NestData.Operation.Delete);
-            NotifyJobsChanged(RenamedJobs(_jobs), NestData.Operation.Rename);
-            NotifyJobsChanged(RemovedJobs(_jobs), NestData.Operation.Remove);
+            NotifyJobsChanged(AddedJobs(newJobs), NestData.Operation.New);
+            NotifyJobsChanged(DeletedJobs(newJobs), NestData.Operation.Delete);
+            NotifyJobsChanged(RenamedJobs(newJobs), NestData.Operation.Rename);
+            NotifyJobsChanged(RemovedJobs(newJobs), NestData.Operation.Remove);
 
-            jobs = _jobs;
+            jobs = newJobs;
             NotifyDrawingChanged();
         }
 
-        private List<Job> DeletedJobs(List<Job> _jobs)
+        private List<Job> DeletedJobs(List<Job> newJobs)
         {
             
             // No previous jobs means nothing can have been deleted; returns null rather than an
@@ -117,28 +117,28 @@ namespace LanvaRix.CAD.Model
             if (CollectoinUtil.IsEmpty<Job>(jobs)) return null;
             List< Job > resultJobs = null;
             // An empty or null new list counts every previous job as deleted.
-            if (CollectoinUtil.IsEmpty< Job>(_jobs)) {
+            if (CollectoinUtil.IsEmpty< Job>(newJobs)) {
                 resultJobs = jobs;
             }
             else
             {
-                resultJobs = jobs.Where(x => !_jobs.Select(a => a.ID).Contains(x.ID)).ToList();
+                resultJobs = jobs.Where(x => !newJobs.Select(a => a.ID).Contains(x.ID)).ToList();
             }
             return resultJobs;
         }
-        private List<Job> AddedJobs(List<Job> _jobs)
+        private List<Job> AddedJobs(List<Job> newJobs)
         {
 
             // With no previous jobs, every incoming job counts as added.
-            if (CollectoinUtil.IsEmpty<Job>(_jobs)) return null;
+            if (CollectoinUtil.IsEmpty<Job>(newJobs)) return null;
             List<Job> resultJobs = null;
             if (CollectoinUtil.IsEmpty<Job>(jobs))
             {
-                resultJobs = _jobs;
+                resultJobs = newJobs;
             }
             else
             {
-                resultJobs = _jobs.Where(x => !jobs.Select(a => a.ID).Contains(x.ID)).ToList();
+                resultJobs = newJobs.Where(x => !jobs.Select(a => a.ID).Contains(x.ID)).ToList();
             }
             return resultJobs;
         }
@@ -147,18 +147,18 @@ namespace LanvaRix.CAD.Model
         /// A job whose ID survives but whose ParentID changed has moved; each returned Job is the
         /// new one, while the old one is still in the jobs list.
         /// </summary>
-        private List<Job> RemovedJobs( List<Job> _jobs)
+        private List<Job> RemovedJobs( List<Job> newJobs)
         {
-            if (CollectoinUtil.IsEmpty<Job>(jobs)||CollectoinUtil.IsEmpty<Job>(_jobs)) return null;
-            if (jobs.Count == 0 || _jobs.Count == 0) return null;
+            if (CollectoinUtil.IsEmpty<Job>(jobs)||CollectoinUtil.IsEmpty<Job>(newJobs)) return null;
+            if (jobs.Count == 0 || newJobs.Count == 0) return null;
 
-            return _jobs.Where(x => jobs.Exists(a=>a.ID==x.ID && a.ParentID!=x.ParentID)).ToList();
+            return newJobs.Where(x => jobs.Exists(a=>a.ID==x.ID && a.ParentID!=x.ParentID)).ToList();
         }
-        private List<Job> RenamedJobs(List<Job> _jobs)
+        private List<Job> RenamedJobs(List<Job> newJobs)
         {
-            if (CollectoinUtil.IsEmpty<Job>(jobs) || CollectoinUtil.IsEmpty<Job>(_jobs)) return null;
+            if (CollectoinUtil.IsEmpty<Job>(jobs) || CollectoinUtil.IsEmpty<Job>(newJobs)) return null;
 
-            return _jobs.Where(x => jobs.Exists(a => a.ID == x.ID && a.Name != x.Name)).ToList();
+            return newJobs.Where(x => jobs.Exists(a => a.ID == x.ID && a.Name != x.Name)).ToList();
         }
 
         /// <summary>
@@ -167,9 +167,9 @@ namespace LanvaRix.CAD.Model
         /// </summary>
         private void NotifyDrawingChanged()
         {
-            List<NestViewModel> jobs = GetExpandedJob();
-            if (jobs.Count == 0) return;
-            foreach(NestViewModel job in jobs)
+            List<NestViewModel> expandedJobs = GetExpandedJob();
+            if (expandedJobs.Count == 0) return;
+            foreach(NestViewModel job in expandedJobs)
             {
                 NotifyDrawingViewModelChanged(job);
             }
@@ -280,16 +280,16 @@ namespace LanvaRix.CAD.Model
 
         private List<NestViewModel> GetExpandedJob()
         {
-            List<NestViewModel> vms = new List<NestViewModel>();
-            foreach (NestViewModel vm in ViewModes) {
+            List<NestViewModel> expandedJobs = new List<NestViewModel>();
+            foreach (NestViewModel vm in ViewModels) {
                 // Type 1 is tested alongside Job, so a Job node of another Type is never
                 // refreshed.
                 if (vm.Data is Job && vm.Data.Type == 1 && (vm.Data as Job).IsExpanded)
                 {
-                    vms.Add(vm);
+                    expandedJobs.Add(vm);
                 }
             }
-            return vms;
+            return expandedJobs;
         }
 
         private void NotifyJobsChanged( List<Job> jobs, NestData.Operation operation)
@@ -348,7 +348,7 @@ namespace LanvaRix.CAD.Model
                 AddRootNestViewModel(root);
                 // The node goes into the shown collection and into the flat list, so later Find
                 // calls can reach it.
-                ViewModes.Add(root);
+                ViewModels.Add(root);
                 return true;
             }
             catch (Exception ex)
@@ -365,7 +365,7 @@ namespace LanvaRix.CAD.Model
             {
                 NestViewModel root = Find(job.ID);
                 RemoveRootNestViewModel(root);
-                ViewModes.Remove(root);
+                ViewModels.Remove(root);
                 return true;
             }
             catch (Exception ex)
@@ -386,7 +386,7 @@ namespace LanvaRix.CAD.Model
                 NestViewModel parent = Find(job.ParentID);
                 NestViewModel child = JobViewModel.ConvertFromJob(job);
                 parent.ViewModels.Add(child);
-                ViewModes.Add(child);
+                ViewModels.Add(child);
                 return true;
             }
             catch (Exception ex)
@@ -404,7 +404,7 @@ namespace LanvaRix.CAD.Model
             {
                 var parent = Find(job.ParentID);
                 parent.RemoveChild(job.ID);
-                ViewModes.Remove(Find(job.ID));
+                ViewModels.Remove(Find(job.ID));
                 return true;
             }
             catch (Exception ex)

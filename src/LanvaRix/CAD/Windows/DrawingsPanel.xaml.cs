@@ -39,7 +39,7 @@ namespace LanvaRix.CAD.Windows
         private LanvaRix.CAD.Model.Drawing _lastDrawing;
         private TextBox lastTextBox;
         private TreeViewItem lastTreeViewItem;
-        public static NestViewModelTree observableNestViewModel = new NestViewModelTree();
+        public static NestViewModelTree nestViewModelTree = new NestViewModelTree();
         private static List<Job> jobs = new List<Job>();
         private DoubleAnimation refreshAnimation;
         private DoubleAnimation reloadAnimation;
@@ -68,7 +68,7 @@ namespace LanvaRix.CAD.Windows
                 hasPanelInit = true;
                 LoadData(false);
             };
-            SizeChanged += (SizeChangedEvent, value) =>
+            SizeChanged += (sender, e) =>
             {
                 // A StackPanel gives its children unlimited height, so the scroll viewer would
                 // never scroll. It is sized to whatever space the title area leaves, and only when
@@ -124,7 +124,7 @@ namespace LanvaRix.CAD.Windows
             else
             {
                 // Notifications that arrive during a load are dropped, not queued.
-                if (observableNestViewModel.IsLoading)
+                if (nestViewModelTree.IsLoading)
                     return;
 
                 LoadData(true, false);
@@ -213,9 +213,9 @@ namespace LanvaRix.CAD.Windows
                 if (nestViewModel.Data is Job)
                 {
                     var nestDataJob = nestViewModel.Data as Job;
-                    // Copies the item's expanded state onto every Job in the flat ViewModes list
+                    // Copies the item's expanded state onto every Job in the flat ViewModels list
                     // with the same ID, so a later refresh can restore it.
-                    foreach (var viewModel in observableNestViewModel.ViewModes)
+                    foreach (var viewModel in nestViewModelTree.ViewModels)
                     {
                         if (viewModel.Data is Job)
                         {
@@ -332,7 +332,7 @@ namespace LanvaRix.CAD.Windows
         private void OnRefreshClick(object sender, RoutedEventArgs e)
         {
 
-            if (observableNestViewModel.IsLoading)
+            if (nestViewModelTree.IsLoading)
                 return;
 
             LoadData(true);
@@ -499,7 +499,7 @@ namespace LanvaRix.CAD.Windows
             {
                 // Runs on a worker thread. The static jobs list is replaced wholesale here and
                 // read later on the UI thread in LoadDataCompleted and TraceJobs.
-                observableNestViewModel.IsLoading = true;
+                nestViewModelTree.IsLoading = true;
 
                 string errMsg;
                 var loadedJobs = Job.GetJobs(searchKey, filterTimeStr, filterStatus, out errMsg);
@@ -514,7 +514,7 @@ namespace LanvaRix.CAD.Windows
             }
             catch (Exception ex)
             {
-                observableNestViewModel.IsLoading = false;
+                nestViewModelTree.IsLoading = false;
                 NortevanNotification.ShowError(ex.Message);                
             }
         }
@@ -522,20 +522,20 @@ namespace LanvaRix.CAD.Windows
         {
             CancelLoadingAnimation();
             
-            observableNestViewModel.IsLoading = false;
+            nestViewModelTree.IsLoading = false;
             if (e.Cancelled) return;
 
             // A refresh merges new jobs into the existing tree so expansion and selection survive.
             // Otherwise the tree is cleared and ItemsSource is rebound.
             if (IsRefresh)
             {
-                observableNestViewModel.Refresh(jobs);
+                nestViewModelTree.Refresh(jobs);
             }
             else
             {
-                observableNestViewModel.Clear();
-                observableNestViewModel.Jobs = jobs;
-                JobsTrv.ItemsSource = observableNestViewModel.Collected();
+                nestViewModelTree.Clear();
+                nestViewModelTree.Jobs = jobs;
+                JobsTrv.ItemsSource = nestViewModelTree.Collected();
             }
         }
 
@@ -589,7 +589,7 @@ namespace LanvaRix.CAD.Windows
                     var drawing = nestViewModel.Data as Drawing;
                     // A drawing's parent path is computed before any operation, because later
                     // operations read ParentFullPath.
-                    drawing.ParentFullPath = observableNestViewModel.FullPathOfNode(nestViewModel);
+                    drawing.ParentFullPath = nestViewModelTree.FullPathOfNode(nestViewModel);
                 }
 
                 var operation = menuItem.Tag as string;
@@ -622,7 +622,7 @@ namespace LanvaRix.CAD.Windows
                         Delete(nestViewModel);
                         break;
                     case "AddDrawing":
-                        AddDrawing(nestViewModel, observableNestViewModel.FullPathOfNode(nestViewModel));
+                        AddDrawing(nestViewModel, nestViewModelTree.FullPathOfNode(nestViewModel));
                         break;
                 }
             }
@@ -786,7 +786,7 @@ namespace LanvaRix.CAD.Windows
 
         private void AddRootFolder()
         {
-            if (observableNestViewModel.IsLoading)
+            if (nestViewModelTree.IsLoading)
                 return;
 
             var name = "新文件夹" + DateTime.UtcNow.ToString("yyyyMMddHHmmss");
@@ -828,7 +828,7 @@ namespace LanvaRix.CAD.Windows
             if (parentVm == null)
             {
                 nestViewModel = new NestViewModel(newNodeID, nestData.Name, nestData);
-                observableNestViewModel.Insert(0, nestViewModel);
+                nestViewModelTree.Insert(0, nestViewModel);
             }
             else
             {
@@ -839,8 +839,8 @@ namespace LanvaRix.CAD.Windows
                 parentVm.ViewModels.Insert(0, nestViewModel);
             }
 
-            // Also added to the flat ViewModes list that OnItemClick and Delete use.
-            observableNestViewModel.ViewModes.Add(nestViewModel);
+            // Also added to the flat ViewModels list that OnItemClick and Delete use.
+            nestViewModelTree.ViewModels.Add(nestViewModel);
 
             // IsEditing swaps the label for the name TextBox, and IsNew makes the next save a
             // "New" operation rather than a "Rename".
@@ -977,7 +977,7 @@ namespace LanvaRix.CAD.Windows
                 {
                     // Saved jobs are added to the tree's job list and take the ID the server
                     // assigned.
-                    observableNestViewModel.jobs.Add(nvm.Data as Job);
+                    nestViewModelTree.jobs.Add(nvm.Data as Job);
                     nvm.ID = (nvm.Data as Job).ID;
                 }
 
@@ -1011,8 +1011,8 @@ namespace LanvaRix.CAD.Windows
 
             if (success)
             {
-                observableNestViewModel.RemoveNode(vm);
-                observableNestViewModel.ViewModes.Remove(vm);
+                nestViewModelTree.RemoveNode(vm);
+                nestViewModelTree.ViewModels.Remove(vm);
 
                 NestMessage.MakeNotifactionText("删除成功！", NestMessage.MessageStatus.Success).Show();
             }
@@ -1044,21 +1044,21 @@ namespace LanvaRix.CAD.Windows
         /// <summary>
         /// Nest数据节点重命名
         /// </summary>
-        /// <param name="data"></param>
-        private void Rename(NestViewModel data)
+        /// <param name="vm"></param>
+        private void Rename(NestViewModel vm)
         {
             NestMessage msg;
             // BeforeRename lets the server refuse. A failure that returns no message still enters
             // edit mode.
-            var nestDataOperation = new NestDataOperationExector(data.Data, NestData.Operation.BeforeRename);
+            var nestDataOperation = new NestDataOperationExector(vm.Data, NestData.Operation.BeforeRename);
             if (!nestDataOperation.Execute(out msg) && msg != null)
             {
                 msg.Show();
             }
             else
             {
-                data.IsEditing = true;
-                data.IsNew = false;
+                vm.IsEditing = true;
+                vm.IsNew = false;
                 if (lastTextBox != null) lastTextBox.Select(0, lastTextBox.Text.Length);
             }
         }

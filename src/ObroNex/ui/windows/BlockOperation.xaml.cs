@@ -34,7 +34,7 @@ namespace ObroNex.ui.windows
             // Like a drawing added in the panel: a temp guid until uploaded, kept under the order's folder path.
             var drawing = new Drawing(0, _job.ID, name, 3);
             drawing.TempGuid = Guid.NewGuid().ToString("N");
-            drawing.ParentFullPath = DrawingsPanel.observableNestViewModel.FullPathOfNode(_job.ID);
+            drawing.ParentFullPath = DrawingsPanel.nestViewModelTree.FullPathOfNode(_job.ID);
             NestMessage message;
             if (!new NestDataOperationExector(drawing, NestData.Operation.BlockUpload).Execute(out message) && message != null)
                 message.Show();
