@@ -82,7 +82,6 @@ namespace ObroNex.Processor
         public bool Delete(out string message)
         {
             message = string.Empty;
-            var dispatcher = Dispatcher.CurrentDispatcher;
 
             // The delete runs in the background and is waited for, so the caller learns whether the
             // files are gone, and why not.

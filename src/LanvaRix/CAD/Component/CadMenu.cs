@@ -37,7 +37,7 @@ namespace LanvaRix.CAD.Component
             foreach (MenuItemInfo item in items)
             {
                 // Each item goes at position Count + 1, so the items keep the order of the list.
-                var sub = menu.AddMenuItem(menu.Count + 1, item.Title, item.Cmd);
+                menu.AddMenuItem(menu.Count + 1, item.Title, item.Cmd);
             }
 
             menu.InsertInMenuBar(app.MenuBar.Count + 1);

@@ -101,7 +101,7 @@ namespace LanvaRix.CAD.Component
         /// </summary>
         public void Remove(UserControl control) {
             if (_controls.Count < 0) return;
-            int index = _controls.IndexOf(control);;
+            int index = _controls.IndexOf(control);
             if (index < 0) return;
             _paletteSet.Remove(index);
             _controls.Remove(control);

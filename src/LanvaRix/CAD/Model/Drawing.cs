@@ -79,8 +79,7 @@ namespace LanvaRix.CAD.Model
                     AcadDocument doc = acApp.ActiveDocument;
                     if (doc == null) return null;
                     var path = doc.FullName;
-                    var drawing = DrawingJsonManager.Default.FindByPath(path);
-                    return drawing;
+                    return DrawingJsonManager.Default.FindByPath(path);
                 }
                 catch (Exception ex)
                 {
@@ -96,8 +95,7 @@ namespace LanvaRix.CAD.Model
             get
             {
                 var saveFormat = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.DefaultFormatForSave;
-                string en=saveFormat.ToString();
-                return en.ToUpper().Contains("DXF") ? ".dxf" : ".dwg";
+                return saveFormat.ToString().ToUpper().Contains("DXF") ? ".dxf" : ".dwg";
             }
 
         }
@@ -267,8 +265,7 @@ namespace LanvaRix.CAD.Model
                 var returnResult= JsonConvert.DeserializeObject<NestResponseResult<DrawingStatus>>(response);
                 if (returnResult.Status == 0)
                 {
-                    var status = returnResult.Data;
-                    result = status.Status;
+                    result = returnResult.Data.Status;
                 }
             }
             HandleStatus = result;
@@ -301,10 +298,9 @@ namespace LanvaRix.CAD.Model
         {
             try
             {
-                var exePath = $"{"C:/Program Files/Autodesk/ApplicationPlugins/LanvaRixPlugin.bundle/Application"}/TortaRen/DxfToPng.exe";
+                var exePath = "C:/Program Files/Autodesk/ApplicationPlugins/LanvaRixPlugin.bundle/Application/TortaRen/DxfToPng.exe";
 
-                var savePath = thumbPath;
-                ProcessStartInfo startInfo = new ProcessStartInfo(exePath, $"\"{LocalFilePath}\" \"{savePath}\"");
+                ProcessStartInfo startInfo = new ProcessStartInfo(exePath, $"\"{LocalFilePath}\" \"{thumbPath}\"");
                 using (Process p = new Process())
                 {
                     startInfo.CreateNoWindow = true;
@@ -312,7 +308,7 @@ namespace LanvaRix.CAD.Model
                     p.StartInfo = startInfo;
                     p.Start();
                     p.WaitForExit();
-                    return savePath;
+                    return thumbPath;
                 }
             }
             catch (Exception ex)

@@ -74,9 +74,7 @@ namespace LanvaRix.CAD.Model
 
                 // The user's own drawing location is used when it is set. Otherwise the path falls
                 // back to a Cache folder under Config.CacheDir.
-                string ret = string.IsNullOrEmpty(location) ? string.Format("{0}\\Cache", Config.CacheDir) : location;
-
-                return ret;
+                return string.IsNullOrEmpty(location) ? string.Format("{0}\\Cache", Config.CacheDir) : location;
 
             }
         }

@@ -187,8 +187,7 @@ namespace LanvaRix.CAD.Model
                 {
                     if (item.Data is Drawing)
                     {
-                        Drawing drawing = item.Data as Drawing;
-                        originDrawings.Add(drawing);
+                        originDrawings.Add(item.Data as Drawing);
                     }
                 }
             }
@@ -299,7 +298,8 @@ namespace LanvaRix.CAD.Model
             {
                 // Root versus child is chosen from the incoming job's ParentID, so a job moved out
                 // of a parent is dispatched as root.
-                var c = job.ParentID == -1 ? NotifyRootViewModelChanged(job, operation) : NotifyChildViewModelChanged(job, operation);
+                if (job.ParentID == -1) NotifyRootViewModelChanged(job, operation);
+                else NotifyChildViewModelChanged(job, operation);
             }
         }
 
@@ -450,10 +450,9 @@ namespace LanvaRix.CAD.Model
                 NestViewModel removedNvm = Find(job.ID);
                 if (removedNvm.Data is Job)
                 {
-                    Job removedJob = removedNvm.Data as Job;
                     // The Job in the node is patched so later parent lookups follow the new
                     // ParentID.
-                    removedJob.ParentID = job.ParentID;
+                    removedNvm.Data.ParentID = job.ParentID;
                 }
                 if (removeBeforeParent == null)
                 {
@@ -626,7 +625,7 @@ namespace LanvaRix.CAD.Model
             {
                 // Job and drawing IDs share one lookup, so the first node with the ID wins if they
                 // collide.
-                if ((vm.Data is Job && (vm.Data as Job).ID == ID) || (vm.Data is Drawing && (vm.Data as Drawing).ID == ID))
+                if ((vm.Data is Job || vm.Data is Drawing) && vm.Data.ID == ID)
                 {
                     return vm;
                 }
@@ -641,7 +640,7 @@ namespace LanvaRix.CAD.Model
                 int id=0;
                 if (vmodel.Data is Job)
                 {
-                    id = (vmodel.Data as Job).ID;
+                    id = vmodel.Data.ID;
                 }
                 else
                 {

@@ -87,7 +87,7 @@ namespace LanvaRix.CAD.Utils
                 if (isAsync)
                 {
                     if (callBackUploadDataCompleted != null)
-                        client.UploadDataCompleted += new System.Net.UploadDataCompletedEventHandler(callBackUploadDataCompleted);
+                        client.UploadDataCompleted += callBackUploadDataCompleted;
                     client.UploadDataAsync(new Uri(url), "POST", bytes);
                     return "";
                 }

@@ -8,8 +8,7 @@ namespace LanvaRix.CAD.Utils
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             // Malformed JSON throws here rather than producing default(T).
-            T t = serializer.Deserialize<T>(jsonStr);
-            return t;
+            return serializer.Deserialize<T>(jsonStr);
         }
     }
 }

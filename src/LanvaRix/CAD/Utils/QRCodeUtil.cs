@@ -23,8 +23,7 @@ namespace LanvaRix.CAD.Utils
             QREncoder.QRCodeVersion = 0;
             // Each module is drawn 4 pixels wide.
             QREncoder.QRCodeScale = 4;
-            Bitmap bitmap = QREncoder.Encode(CodeStr, Encoding.Default);
-            return bitmap;
+            return QREncoder.Encode(CodeStr, Encoding.Default);
         }
     }
 }

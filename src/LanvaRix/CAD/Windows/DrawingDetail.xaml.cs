@@ -1,5 +1,3 @@
-using acAppAlias = Autodesk.AutoCAD.ApplicationServices.Application;
-using processAlias = System.Diagnostics.Process;
 using LanvaRix.CAD.Model;
 using ObroNex.Handler;
 using ObroNex.utils;

@@ -36,7 +36,7 @@ namespace LanvaRix.CAD.Windows
         private bool IsUploading = false;
 
         private Storyboard loadingStoryboard;
-        private LanvaRix.CAD.Model.Drawing _lastDrawing;
+        private Drawing _lastDrawing;
         private TextBox lastTextBox;
         private TreeViewItem lastTreeViewItem;
         public static NestViewModelTree nestViewModelTree = new NestViewModelTree();
@@ -196,7 +196,7 @@ namespace LanvaRix.CAD.Windows
                 {
                     var treeViewItem = sender as TreeViewItem;
                     var nestViewModel = treeViewItem.DataContext as NestViewModel;
-                    if (nestViewModel.Data is LanvaRix.CAD.Model.Drawing)
+                    if (nestViewModel.Data is Drawing)
                         PreviewDrawing(nestViewModel);
                 }));
             }
@@ -835,7 +835,7 @@ namespace LanvaRix.CAD.Windows
                 if (!(parentVm.Data is Job))
                     return;
 
-                nestViewModel = new NestViewModel(newNodeID, nestData.Name, nestData, (parentVm.Data as Job).ID);
+                nestViewModel = new NestViewModel(newNodeID, nestData.Name, nestData, parentVm.Data.ID);
                 parentVm.ViewModels.Insert(0, nestViewModel);
             }
 
@@ -892,8 +892,7 @@ namespace LanvaRix.CAD.Windows
                 StopTimer();
                 if (!hasPanelInit) return;
 
-                string key = nameSearcher.Text;
-                searchKey = key;
+                searchKey = nameSearcher.Text;
 
                 LoadData(false);
             }
@@ -978,7 +977,7 @@ namespace LanvaRix.CAD.Windows
                     // Saved jobs are added to the tree's job list and take the ID the server
                     // assigned.
                     nestViewModelTree.jobs.Add(nvm.Data as Job);
-                    nvm.ID = (nvm.Data as Job).ID;
+                    nvm.ID = nvm.Data.ID;
                 }
 
                 NestMessage.MakeNotifactionText(nvm.IsNew ? "创建成功！" : "更新成功！", NestMessage.MessageStatus.Success)
@@ -1065,8 +1064,7 @@ namespace LanvaRix.CAD.Windows
 
         private void PreviewDrawing(NestViewModel vm)
         {
-            var nestData = vm.Data as LanvaRix.CAD.Model.Drawing;
-            Autodesk.AutoCAD.ApplicationServices.Core.Application.ShowModelessWindow(new DrawingDetail(nestData));
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.ShowModelessWindow(new DrawingDetail(vm.Data as Drawing));
         }
 
         private void NodeNameTbxOnLostFocus(Object sender, EventArgs e)
