@@ -135,7 +135,7 @@ namespace ObroNex.Handler
             }
 
             // 工件只能在只读模式下打开
-            if (drawing.HandleStatus != 0)
+            if (drawing.HandleStatus != (int)NestData.HandleStatus.UnHandle)
             {
                 return;
             }

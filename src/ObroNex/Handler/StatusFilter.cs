@@ -158,16 +158,16 @@ namespace ObroNex.Handler
             var handleStatu = nestData.GetHandleStatus();
             switch (handleStatu)
             {
-                case 0:
+                case (int)NestData.HandleStatus.UnHandle:
                     actionStatus = true;
                     break;
-                case 1:
+                case (int)NestData.HandleStatus.Handling:
                     statusDesc = "处理中，不支持当前操作！";
                     break;
-                case 2:
+                case (int)NestData.HandleStatus.Handled:
                     statusDesc = "已处理完成，不支持当前操作！";
                     break;
-                case 3:
+                case (int)NestData.HandleStatus.Deleted:
                     statusDesc = "已删除，不支持当前操作！";
                     break;
             }
@@ -237,16 +237,16 @@ namespace ObroNex.Handler
                 var  handleStatu = nestData.GetHandleStatus();
                 switch (handleStatu)
                 {
-                    case 0:
+                    case (int)NestData.HandleStatus.UnHandle:
                         actionStatus = true;
                         break;
-                    case 1:
+                    case (int)NestData.HandleStatus.Handling:
                         statusDesc = "处理中";
                         break;
-                    case 2:
+                    case (int)NestData.HandleStatus.Handled:
                         statusDesc = "已处理完成";
                         break;
-                    case 3:
+                    case (int)NestData.HandleStatus.Deleted:
                         statusDesc = "已在云排样被删除";
                         break;
                 }

@@ -139,13 +139,13 @@ namespace ObroNex.Processor
         {
             Autodesk.AutoCAD.Interop.AcadApplication acad = (Autodesk.AutoCAD.Interop.AcadApplication)Application.AcadApplication;
             // The second argument opens the file read-only whenever the cloud status is not 0.
-            Autodesk.AutoCAD.Interop.AcadDocument tempDoc = acad.Documents.Open(file, dp_drawing.HandleStatus != 0);
+            Autodesk.AutoCAD.Interop.AcadDocument tempDoc = acad.Documents.Open(file, dp_drawing.HandleStatus != (int)NestData.HandleStatus.UnHandle);
             // This points the CAD autosave location at the drawing's cache folder.
             tempDoc.SetVariable("savefilepath", drawingFile.CachePath);
             // This relies on the document just opened being the active one.
             Document document = Application.DocumentManager.MdiActiveDocument;
             // 不是我的工况图纸，所有都只能只读
-            if (dp_drawing.HandleStatus != 0)
+            if (dp_drawing.HandleStatus != (int)NestData.HandleStatus.UnHandle)
             {
                 document.LockDocument();
             }

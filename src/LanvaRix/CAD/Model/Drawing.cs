@@ -258,12 +258,12 @@ namespace LanvaRix.CAD.Model
         /// </summary>
         public override int GetHandleStatus()
         {
-            int result = 0;
+            int result = (int)NestData.HandleStatus.UnHandle;
             if (!string.IsNullOrEmpty(Guid))
             {
                 var response = Api.GetDrawingStatus(Guid);
                 var returnResult= JsonConvert.DeserializeObject<NestResponseResult<DrawingStatus>>(response);
-                if (returnResult.Status == 0)
+                if (returnResult.Success)
                 {
                     result = returnResult.Data.Status;
                 }
@@ -282,7 +282,7 @@ namespace LanvaRix.CAD.Model
                 // A delete sends an empty name; a rename sends the new one.
                 var response = Api.UpDateDrawings(drawings, IsDelete, IsDelete ? "" : Name);
                 var repObj = JsonConvert.DeserializeObject<NestResponseResult<object>>(response);
-                return repObj.Status == 0;
+                return repObj.Success;
             }
             catch(Exception ex)
             {

@@ -86,7 +86,7 @@ namespace LanvaRix.CAD.Model
         /// </summary>
         public override int GetHandleStatus()
         {
-            return 0;
+            return (int)HandleStatus.UnHandle;
         }
 
         /// <summary>
